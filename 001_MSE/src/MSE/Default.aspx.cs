@@ -16,6 +16,7 @@ namespace MSE
         protected System.Web.UI.HtmlControls.HtmlInputText txtUser;
         protected System.Web.UI.HtmlControls.HtmlInputText txtRole;
         protected System.Web.UI.HtmlControls.HtmlButton btnSubmit;
+        protected System.Web.UI.WebControls.GridView gvSchedule;
 
         protected void Page_Load(object sender, EventArgs e)
         {
@@ -35,14 +36,14 @@ namespace MSE
                 System.Security.Principal.IPrincipal principal = this.Context.User;
                 txtUser.Value = principal.Identity.Name;
 
-                if (Request.Form["User"] != "")
+                if (txtUser.Value != "")
                 {
                     MSE_LIB.MSE MSE = new MSE_LIB.MSE();
 
                     List<MSE_LIB.MSE.UserRole> userRole = new List<MSE_LIB.MSE.UserRole>();
 
 
-                    userRole = MSE.SelectUserRole(Request.Form["User"].ToString());
+                    userRole = MSE.SelectUserRole(txtUser.Value);
 
                     if (userRole != null && userRole.Count > 0)
                     {
@@ -112,6 +113,8 @@ namespace MSE
                 List<MSE_LIB.MSE.ScheduleDetails> scheduleDetailscoll = new List<MSE_LIB.MSE.ScheduleDetails>();
 
                 scheduleDetailscoll =  MSE.SelectScheduleDetails(AssemblyName, MfgGateName, ReportName);
+                gvSchedule.DataSource = scheduleDetailscoll;
+                gvSchedule.DataBind();
 
             }
             catch (Exception ex)
