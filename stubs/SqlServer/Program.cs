@@ -42,6 +42,7 @@ void Serve(TcpClient client)
                 writer.Write([0x00, 0x00, 0x0B, 0x00, 0x06, 0x01, 0x00, 0x11, 0x00, 0x01, 0xFF, 0x0F, 0x00, 0x07, 0xD0, 0x00, 0x00, 0x02]);
             else if (header[0] == 0x10)
             {
+                // LOGIN7: LOGINACK (TDS 7.4), ENVCHANGE to the collation of code page 1252, DONE
                 const string program = "SqlServer stand-in";
                 writer.Write((byte)0xAD);
                 writer.Write((ushort)(10 + 2 * program.Length));
@@ -58,7 +59,6 @@ void Serve(TcpClient client)
             Send(stream, reply.ToArray());
         }
     }
-    catch (EndOfStreamException) { }
     catch (IOException) { }
 }
 
