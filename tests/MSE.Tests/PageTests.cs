@@ -68,10 +68,15 @@ public class PageTests
     }
 
     [Fact]
-    public async Task SavingWithoutAnAssemblyLineWritesNothing()
+    public async Task SavingWithAFieldLeftEmptyOrNotANumberWritesNothing()
     {
         var before = Scalar("SELECT count(*) FROM RunRate");
         Assert.Contains("alert('Error occured.')", await PostBack("btnSubmit", RunRate("", "40", "30", "20")));
+        Assert.Contains("alert('Error occured.')", await PostBack("btnSubmit", RunRate($"E{Run}", "", "30", "20")));
+        Assert.Contains("alert('Error occured.')", await PostBack("btnSubmit", RunRate($"E{Run}", "40", "30", "many")));
+        var noStart = RunRate($"E{Run}", "40", "30", "20");
+        noStart["StartDate"] = "";
+        Assert.Contains("alert('Error occured.')", await PostBack("btnSubmit", noStart));
         Assert.Equal(before, Scalar("SELECT count(*) FROM RunRate"));
     }
 
@@ -84,5 +89,8 @@ public class PageTests
 
         page = await PostBack("btnSearch", new() { ["ScheduleAssemblyLine"] = $"S{Run}", ["ScheduleMfgGate"] = "G1", ["Report"] = "Monthly" });
         Assert.DoesNotContain("<td>", page);
+
+        page = await PostBack("btnSearch", new() { ["ScheduleAssemblyLine"] = $"S{Run}", ["ScheduleMfgGate"] = "G1" });
+        Assert.Contains("alert('Error occured.')", page);
     }
 }

@@ -61,6 +61,7 @@ namespace MSE
             catch (Exception ex)
             {
                 string str = ex.Message;
+                Response.Write("<script>alert('Error occured.');</script>");
             }
         }
         protected void btnSubmit_ServerClick(object sender, EventArgs e)
@@ -73,12 +74,17 @@ namespace MSE
             string assemblyline = Request.Form["AssemblyLine"];
             string MfgGate = Request.Form["MfgGate"];
 
-            runRate = int.Parse(Request.Form["RunRate"]);
-            DateTime start = Convert.ToDateTime(Request.Form["StartDate"]);
-            DateTime end = Convert.ToDateTime(Request.Form["EndDate"]);
+            bool parsed = int.TryParse(Request.Form["RunRate"], out runRate);
+            parsed &= DateTime.TryParse(Request.Form["StartDate"], out DateTime start);
+            parsed &= DateTime.TryParse(Request.Form["EndDate"], out DateTime end);
 
-            greenparts = int.Parse(Request.Form["Green"]);
-            yellowparts = int.Parse(Request.Form["Yellow"]);
+            parsed &= int.TryParse(Request.Form["Green"], out greenparts);
+            parsed &= int.TryParse(Request.Form["Yellow"], out yellowparts);
+            if (!parsed)
+            {
+                Response.Write("<script>alert('Error occured.');</script>");
+                return;
+            }
 
 
             MSE_LIB.MSE mse = new MSE_LIB.MSE();
@@ -120,6 +126,7 @@ namespace MSE
             catch (Exception ex)
             {
                 string str = ex.Message;
+                Response.Write("<script>alert('Error occured.');</script>");
             }
         }
 
