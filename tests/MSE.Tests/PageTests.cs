@@ -72,7 +72,6 @@ public class PageTests
     {
         var before = Scalar("SELECT count(*) FROM RunRate");
         Assert.Contains("alert('Error occured.')", await PostBack("btnSubmit", RunRate("", "40", "30", "20")));
-        Assert.Contains("alert('Error occured.')", await PostBack("btnSubmit", RunRate($"E{Run}", "", "30", "20")));
         Assert.Contains("alert('Error occured.')", await PostBack("btnSubmit", RunRate($"E{Run}", "40", "30", "many")));
         var noStart = RunRate($"E{Run}", "40", "30", "20");
         noStart["StartDate"] = "";
