@@ -4,7 +4,7 @@
 # ./run.sh serves http://127.0.0.1:8080/Default.aspx until stopped; ./run.sh test runs the tests and exits with their status.
 set -e
 cd "$(dirname "$0")"
-site=$PWD/001_MSE/src/MSE
+site=$PWD/src/MSE
 
 missing=$(for package in mono-complete mono-fastcgi-server4 nginx-light postgresql; do dpkg -s $package >/dev/null 2>&1 || echo $package; done)
 if [ -n "$missing" ]; then
@@ -15,9 +15,9 @@ fi
 pg_ctlcluster $(pg_lsclusters -h | head -n 1 | cut -d ' ' -f 1,2) start 2>/dev/null || true
 runuser -u postgres -- psql -q -c "DO \$\$ BEGIN CREATE ROLE mse LOGIN PASSWORD 'mse'; EXCEPTION WHEN duplicate_object THEN END \$\$"
 runuser -u postgres -- createdb -O mse mse 2>/dev/null || true
-PGPASSWORD=mse PGOPTIONS='-c client_min_messages=warning' psql -h 127.0.0.1 -U mse -d mse -q -v ON_ERROR_STOP=1 -f 002_Reporting/src/Reporting/MSE.sql
+PGPASSWORD=mse PGOPTIONS='-c client_min_messages=warning' psql -h 127.0.0.1 -U mse -d mse -q -v ON_ERROR_STOP=1 -f src/Reporting/MSE.sql
 
-dotnet build 001_MSE/src/MSE/MSE.csproj -nologo -v q
+dotnet build src/MSE/MSE.csproj -nologo -v q
 dotnet build stubs/SqlServer/SqlServer.csproj -nologo -v q
 mcs -target:library -r:System.Web -out:$site/bin/SignIn.dll stubs/SignIn.cs
 
