@@ -9,7 +9,7 @@ namespace MSE_LIB
     public class MSE
     {
         // Public Constants
-        public const string dbConnectionsTring = "SE0085MSE";
+        public const string dbConnectionString = "SE0085MSE";
         public struct MSEConfigurationSPResultRecord
         {
             private int _ROW_COUNT;
@@ -32,7 +32,7 @@ namespace MSE_LIB
             try
             {
                 // Connection to MSE DB
-                string connectionString = ConfigurationManager.ConnectionStrings[dbConnectionsTring].ConnectionString;
+                string connectionString = ConfigurationManager.ConnectionStrings[dbConnectionString].ConnectionString;
                 dbConnection = new SqlConnection(connectionString);
                 dbConnection.Open();
 
@@ -100,7 +100,7 @@ namespace MSE_LIB
             try
             {
                 // Connection to MSE DB
-                string connectionString = ConfigurationManager.ConnectionStrings[dbConnectionsTring].ConnectionString;
+                string connectionString = ConfigurationManager.ConnectionStrings[dbConnectionString].ConnectionString;
                 dbConnection = new SqlConnection(connectionString);
                 dbConnection.Open();
 
@@ -253,13 +253,13 @@ namespace MSE_LIB
             SqlConnection dbConnection = null;
             SqlDataReader dbReader = null;
 
-            List<ScheduleDetails> rolePool = new List<ScheduleDetails>();
+            List<ScheduleDetails> schedulePool = new List<ScheduleDetails>();
             ScheduleDetails results;
 
             try
             {
                 // Connection to MSE DB
-                string connectionString = ConfigurationManager.ConnectionStrings[dbConnectionsTring].ConnectionString;
+                string connectionString = ConfigurationManager.ConnectionStrings[dbConnectionString].ConnectionString;
                 dbConnection = new SqlConnection(connectionString);
                 dbConnection.Open();
 
@@ -295,7 +295,7 @@ namespace MSE_LIB
                         results.ScheduledStart = dbReader["ScheduledStart"].ToString();
                         results.ScheduledFinish = dbReader["ScheduledFinish"].ToString();
                         results.ActualFinish = dbReader["ActualFinish"].ToString();
-                        rolePool.Add(results);
+                        schedulePool.Add(results);
                     }
                     catch (FormatException e)
                     {
@@ -314,7 +314,7 @@ namespace MSE_LIB
                     dbReader.Close();
                 }
             }
-            return rolePool;
+            return schedulePool;
         }
     }
 }
