@@ -38,12 +38,9 @@ namespace MSE
 
                 if (txtUser.Value != "")
                 {
-                    MSE_LIB.MSE MSE = new MSE_LIB.MSE();
+                    MSE_LIB.MSE mse = new MSE_LIB.MSE();
 
-                    List<MSE_LIB.MSE.UserRole> userRole = new List<MSE_LIB.MSE.UserRole>();
-
-
-                    userRole = MSE.SelectUserRole(txtUser.Value);
+                    List<MSE_LIB.MSE.UserRole> userRole = mse.SelectUserRole(txtUser.Value);
 
                     if (userRole != null && userRole.Count > 0)
                     {
@@ -58,9 +55,8 @@ namespace MSE
 
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string str = ex.Message;
                 Response.Write("<script>alert('Error occured.');</script>");
             }
         }
@@ -89,8 +85,7 @@ namespace MSE
 
             MSE_LIB.MSE mse = new MSE_LIB.MSE();
 
-            MSE_LIB.MSE.MSEConfigurationSPResultRecord resultRecord = new MSE_LIB.MSE.MSEConfigurationSPResultRecord();
-            resultRecord = mse.InsertMSEConfigurationRecord(assemblyline, MfgGate, runRate, start, end, greenparts, yellowparts);
+            MSE_LIB.MSE.MSEConfigurationSPResultRecord resultRecord = mse.InsertMSEConfigurationRecord(assemblyline, MfgGate, runRate, start, end, greenparts, yellowparts);
 
             if (resultRecord.ROW_COUNT > 0)
             {
@@ -114,18 +109,15 @@ namespace MSE
                 String MfgGateName = Request.Form["ScheduleMfgGate"].ToString();
                 String ReportName = Request.Form["Report"].ToString();
 
-                MSE_LIB.MSE MSE = new MSE_LIB.MSE();
+                MSE_LIB.MSE mse = new MSE_LIB.MSE();
 
-                List<MSE_LIB.MSE.ScheduleDetails> scheduleDetailscoll = new List<MSE_LIB.MSE.ScheduleDetails>();
-
-                scheduleDetailscoll =  MSE.SelectScheduleDetails(AssemblyName, MfgGateName, ReportName);
+                List<MSE_LIB.MSE.ScheduleDetails> scheduleDetailscoll = mse.SelectScheduleDetails(AssemblyName, MfgGateName, ReportName);
                 gvSchedule.DataSource = scheduleDetailscoll;
                 gvSchedule.DataBind();
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string str = ex.Message;
                 Response.Write("<script>alert('Error occured.');</script>");
             }
         }
